@@ -25,7 +25,7 @@ uint32_t SetThreadExecutionState(uint32_t flags)
 
 /* The name arrives as UTF-16; it is turned into UTF-8 for open. Returns -1, the invalid handle
  * value, when the path cannot be opened. */
-intptr_t CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t mode, uint32_t flags, void *template)
+intptr_t CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t mode, uint32_t flags, void *template)
 {
     char path[4096];
     size_t length = 0;
@@ -39,11 +39,6 @@ intptr_t CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void
     }
     path[length] = 0;
     return open(path, O_PATH | O_NOFOLLOW | O_CLOEXEC);
-}
-
-intptr_t CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t mode, uint32_t flags, void *template)
-{
-    return CreateFileW(name, access, share, security, mode, flags, template);
 }
 
 struct AttributeTag { uint32_t attributes, tag; };

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -62,6 +63,18 @@ namespace ZNote.Tests {
                 Assert.Equal("1.0.0\n", Read(root, "VERSION.txt"));
                 Assert.True(File.Exists(Path.Combine(stateRoot, "transaction.json")));
             }
+        }
+
+        // Through the kernel32 stand-in, a symbolic link is a reparse point that updates refuse.
+        [Fact]
+        public void LinkedFolderIsRefusedAndRolledBack() {
+            string root = Support.Folder(), link = root + "-link", stateRoot = Support.Folder();
+            Process.Start("ln", "-s '" + root + "' '" + link + "'").WaitForExit();
+            UpdateTransaction transaction = new UpdateTransaction(Prepare(link, stateRoot), stateRoot);
+            Assert.Contains("linked folder", Assert.Throws<IOException>(() => transaction.Recover(false, null)).Message);
+            transaction.Recover(true, null);
+            Assert.Equal("1.0.0\n", Read(root, "VERSION.txt"));
+            Assert.Empty(Directory.GetFileSystemEntries(stateRoot));
         }
 
         [Fact]
