@@ -40,8 +40,7 @@ namespace ZNote.NativeHost {
             if (rollBack) {
                 // Without a complete backup folder no file of the application folder has changed.
                 if (Directory.Exists(backup)) foreach (string[] file in files) {
-                    string saved = UpdateFiles.Under(backup, file[0]);
-                    string target = UpdateFiles.Under(directory, file[0]);
+                    string target = UpdateFiles.Under(directory, file[0]), saved = UpdateFiles.Under(backup, file[0]);
                     if (step != null) step(file[0]);
                     if (File.Exists(saved)) Place(saved, target);
                     else if (File.Exists(target)) File.Delete(target);
