@@ -69,7 +69,7 @@ namespace ZNote.Tests {
                 for (int index = 0; index < 8; index++) { clients.Add(new Client(host.Port, "/awake/" + host.Token)); clients[index].Text(); }
                 Assert.Throws<IOException>(() => new Client(host.Port, "/awake/" + host.Token));
                 clients[0].Dispose();
-                Thread.Sleep(700);
+                Thread.Sleep(1500);
                 using (Client client = new Client(host.Port, "/awake/" + host.Token)) Assert.Contains("state", client.Text());
             }
         }

@@ -35,8 +35,7 @@ namespace ZNote.Tests {
             string root = Support.Folder("Z Note.html"), info = Path.Combine(root, "info.json");
             using (Process host = Support.Start(HostProgram, "--no-browser --page \"" + Path.Combine(root, "Z Note.html") + "\" --test-info \"" + info + "\"")) {
                 try {
-                    for (int wait = 0; !File.Exists(info) && wait < 300; wait++) Thread.Sleep(100);
-                    Thread.Sleep(200);
+                    for (int wait = 0; !(File.Exists(info) && File.ReadAllText(info).EndsWith("}")) && wait < 300; wait++) Thread.Sleep(100);
                     Match match = Regex.Match(File.ReadAllText(info), "^\\{\"port\":([0-9]+),\"token\":\"([0-9a-f]{64})\",\"protocol\":1,\"pid\":" + host.Id + "\\}$");
                     Assert.True(match.Success);
                     using (Client client = new Client(int.Parse(match.Groups[1].Value), "/awake/" + match.Groups[2].Value)) {
