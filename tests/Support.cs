@@ -4,9 +4,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using Xunit;
+using ZNote.NativeHost;
 
 namespace ZNote.Tests {
     internal static class Support {
@@ -25,7 +25,7 @@ namespace ZNote.Tests {
         }
 
         internal static string Hash(string text) {
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+            return UpdateFiles.Hash(Encoding.UTF8.GetBytes(text));
         }
 
         /// <summary>
