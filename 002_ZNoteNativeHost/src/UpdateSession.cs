@@ -65,7 +65,6 @@ namespace ZNote.NativeHost {
 
         private Dictionary<string, object> Begin(Dictionary<string, object> data) {
             if (!automatic) throw new InvalidOperationException("Automatic updates are off.");
-            Drop();
             string next = UpdateFiles.Text(data, "version");
             if (UpdateFiles.CompareVersions(next, Installed()) <= 0) throw new InvalidDataException("The update is not newer than the installed version.");
             Dictionary<string, Incoming> list = new Dictionary<string, Incoming>(StringComparer.Ordinal);
