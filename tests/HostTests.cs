@@ -149,6 +149,16 @@ namespace ZNote.Tests {
             }
             Assert.Equal("1.0.0\n", File.ReadAllText(Path.Combine(root, "VERSION.txt")));
             Assert.False(Directory.Exists(Path.Combine(UpdateFiles.StateRoot(root), "staging")));
+            // A ready message of 64 KiB or more takes the 8-byte length, and the next frame still
+            // parses.
+            string installed = new string('\u00e9', 40000);
+            Support.Write(Path.Combine(root, "VERSION.txt"), installed);
+            using (Host host = Serve(root, true))
+            using (Client client = new Client(host.Port, "/update/" + host.Token)) {
+                Assert.Contains("\"version\":\"" + installed + "\"", client.Text());
+                client.Send(valid);
+                Assert.Equal("{\"type\":\"error\",\"message\":\"Invalid application version.\"}", client.Text());
+            }
         }
     }
 }

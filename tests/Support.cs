@@ -82,6 +82,7 @@ namespace ZNote.Tests {
         internal byte[] Read(int opcode) {
             int first = Stream.ReadByte(), length = Stream.ReadByte();
             if (length == 126) length = Stream.ReadByte() << 8 | Stream.ReadByte();
+            else if (length == 127) { length = 0; for (int index = 0; index < 8; index++) length = length << 8 | Stream.ReadByte(); }
             byte[] payload = new byte[length];
             for (int offset = 0; offset < length; ) offset += Stream.Read(payload, offset, length - offset);
             Assert.Equal(0x80 | opcode, first);

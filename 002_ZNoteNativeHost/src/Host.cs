@@ -406,12 +406,14 @@ namespace ZNote.NativeHost {
 
         /// <summary>
         /// Sends unmasked frames as a single fragment each; payloads of 126 bytes or more use the
-        /// 2-byte extended length.
+        /// 2-byte extended length, and those of 65536 bytes or more the 8-byte one.
         /// </summary>
         private static void SendFrame(NetworkStream stream, int opcode, byte[] payload) {
             byte[] header = payload.Length < 126
                 ? new[] { (byte)(0x80 | opcode), (byte)payload.Length }
-                : new[] { (byte)(0x80 | opcode), (byte)126, (byte)(payload.Length >> 8), (byte)(payload.Length & 255) };
+                : payload.Length < 65536
+                ? new[] { (byte)(0x80 | opcode), (byte)126, (byte)(payload.Length >> 8), (byte)(payload.Length & 255) }
+                : new[] { (byte)(0x80 | opcode), (byte)127, (byte)0, (byte)0, (byte)0, (byte)0, (byte)(payload.Length >> 24), (byte)(payload.Length >> 16 & 255), (byte)(payload.Length >> 8 & 255), (byte)(payload.Length & 255) };
             stream.Write(header, 0, header.Length); stream.Write(payload, 0, payload.Length);
         }
 
