@@ -21,11 +21,11 @@ build() {
     gcc -shared -fPIC -O2 -Wall -o "$out/libkernel32.so" stubs/kernel32.c
     cp stubs/chrome.exe "$XDG_DATA_HOME/Google/Chrome/Application/chrome.exe"
     cp "stubs/Z Note.html" stubs/VERSION.txt "$out/portable/"
-    for project in 001_ZNotePortableLauncher/ZNotePortableLauncher.csproj 002_ZNoteNativeHost/ZNoteNativeHost.csproj; do
+    for project in ZNote.PortableLauncher/ZNote.PortableLauncher.csproj ZNote.NativeHost/ZNote.NativeHost.csproj; do
         dotnet build -c Release -nologo -v q "$project"
     done
-    bundle 001_ZNotePortableLauncher/bin/Release/net48/"Z Note.exe" "$out/portable/Z Note.exe"
-    bundle 002_ZNoteNativeHost/bin/Release/net48/ZNoteHost.exe "$out/portable/app/native/ZNoteHost.exe"
+    bundle ZNote.PortableLauncher/bin/Release/net48/"Z Note.exe" "$out/portable/Z Note.exe"
+    bundle ZNote.NativeHost/bin/Release/net48/ZNoteHost.exe "$out/portable/app/native/ZNoteHost.exe"
 }
 
 # A native executable names itself as the main module, as a Windows .exe does.
