@@ -26,7 +26,7 @@ namespace ZNote.NativeHost {
             // Active turns true only after a nonzero result, so a failed call leaves the state
             // unchanged and Start can be tried again.
             if (Active) return true;
-            if (setState(0x80000003u) == 0) return false;
+            if (setState(Native.Required) == 0) return false;
             Active = true;
             return true;
         }
@@ -34,7 +34,7 @@ namespace ZNote.NativeHost {
         internal bool Stop() {
             CheckThread();
             if (!Active) return true;
-            if (setState(0x80000000u) == 0) return false;
+            if (setState(Native.Continuous) == 0) return false;
             Active = false;
             return true;
         }
