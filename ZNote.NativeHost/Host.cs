@@ -83,7 +83,7 @@ namespace ZNote.NativeHost {
             while (!disposed) {
                 lock (gate) {
                     if (clients.Count == 0
-                        && checked(clock.ElapsedMilliseconds - idleSince) >= PongTimeoutMilliseconds) break;
+                        && clock.ElapsedMilliseconds - idleSince >= PongTimeoutMilliseconds) break;
                 }
                 if (!listener.Pending()) { Thread.Sleep(100); continue; }
                 TcpClient client = listener.AcceptTcpClient();
@@ -162,7 +162,7 @@ namespace ZNote.NativeHost {
                         // A ping still unanswered at its deadline ends the connection without a
                         // close frame.
                         if (pending != null && now >= pongDeadline) break;
-                        if (pending == null && checked(now - nextPing) >= PingIntervalMilliseconds) {
+                        if (pending == null && now - nextPing >= PingIntervalMilliseconds) {
                             // The ping payload is the 8 bytes of the current clock value, so the
                             // matching pong can be recognised. Example: a ping at 40000 ms sets
                             // pongDeadline to 70000, and if no matching pong has arrived by then
@@ -170,7 +170,7 @@ namespace ZNote.NativeHost {
                             pending = BitConverter.GetBytes(now);
                             SendFrame(stream, 9, pending);
                             nextPing = now;
-                            pongDeadline = checked(now + PongTimeoutMilliseconds);
+                            pongDeadline = now + PongTimeoutMilliseconds;
                         }
                     }
                 } catch (ProtocolException error) {
@@ -244,7 +244,7 @@ namespace ZNote.NativeHost {
             int ends = 0;
             byte[] ending = Encoding.ASCII.GetBytes("\r\n\r\n");
             while (request.Length < MaximumHeaders) {
-                int remaining = checked(IoTimeoutMilliseconds - (int)deadline.ElapsedMilliseconds);
+                int remaining = IoTimeoutMilliseconds - (int)deadline.ElapsedMilliseconds;
                 if (remaining <= 0) throw new IOException("Handshake timed out.");
                 stream.ReadTimeout = remaining;
                 int value = stream.ReadByte();
@@ -346,12 +346,12 @@ namespace ZNote.NativeHost {
             byte[] bytes = new byte[count];
             int offset = 0;
             while (offset < count) {
-                int remaining = checked(IoTimeoutMilliseconds - (int)deadline.ElapsedMilliseconds);
+                int remaining = IoTimeoutMilliseconds - (int)deadline.ElapsedMilliseconds;
                 if (remaining <= 0) throw new IOException("Frame timed out.");
                 stream.ReadTimeout = remaining;
-                int read = stream.Read(bytes, offset, checked(count - offset));
+                int read = stream.Read(bytes, offset, count - offset);
                 if (read == 0) throw new EndOfStreamException();
-                offset = checked(offset + read);
+                offset += read;
             }
             return bytes;
         }

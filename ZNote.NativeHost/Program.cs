@@ -25,8 +25,8 @@ namespace ZNote.NativeHost {
                 // next argument.
                 for (int i = 0; i < args.Length; i++) {
                     if (args[i] == "--no-browser") noBrowser = true;
-                    else if (args[i] == "--page" && checked(i + 1) < args.Length) page = Path.GetFullPath(args[++i]);
-                    else if (args[i] == "--test-info" && checked(i + 1) < args.Length) info = Path.GetFullPath(args[++i]);
+                    else if (args[i] == "--page" && i + 1 < args.Length) page = Path.GetFullPath(args[++i]);
+                    else if (args[i] == "--test-info" && i + 1 < args.Length) info = Path.GetFullPath(args[++i]);
                     else throw new ArgumentException("Unknown or incomplete Z Note host option.");
                 }
                 if (!File.Exists(page)) throw new FileNotFoundException("Z Note.html was not found. Keep the app folder beside Z Note.html.");
