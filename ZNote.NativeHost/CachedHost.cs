@@ -67,7 +67,7 @@ namespace ZNote.NativeHost
             if (!UpdateFiles.ReadAttributes(transaction).HasValue) {
                 return;
             }
-            using (UpdateLock applicationLock = new UpdateLock(directory)) {
+            using (new UpdateLock(directory)) {
                 new UpdateTransaction(directory, stateRoot).Recover(false, null);
             }
         }
