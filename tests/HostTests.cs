@@ -14,7 +14,7 @@ namespace ZNote.Tests {
             return host;
         }
 
-        // H6: Keep Awake requests through the kernel32 stand-in, and the commands' replies.
+        // Keep Awake requests through the kernel32 stand-in, and the commands' replies.
         [Fact]
         public void KeepAwakeAnswersItsCommands() {
             using (Host host = Serve(Support.Folder("Z Note.html"), false))
@@ -85,7 +85,7 @@ namespace ZNote.Tests {
             return "{\"type\":\"chunk\",\"path\":\"" + path + "\",\"offset\":" + offset + ",\"data\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(data)) + "\"}";
         }
 
-        // H7: the page hands the host a newer version, in several chunks, and it is installed.
+        // The page hands the host a newer version, in several chunks, and it is installed.
         [Fact]
         public void InstallsAnUpdate() {
             string root = Support.Folder("Z Note.html", "VERSION.txt", "app/js/old.js");

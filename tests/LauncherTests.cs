@@ -6,7 +6,7 @@ using ZNote.PortableLauncher;
 
 namespace ZNote.Tests {
     public class LauncherTests {
-        // L1: the built launcher, copied into a portable folder, starts the helper there.
+        // The built launcher, copied into a portable folder, starts the helper there.
         [Fact]
         public void StartsTheHelperWithThePage() {
             string root = Support.Folder("Z Note.html");
@@ -22,7 +22,7 @@ namespace ZNote.Tests {
             Assert.Equal(root + " --page " + Path.Combine(root, "Z Note.html"), File.ReadAllText(seen).Trim());
         }
 
-        // L2: a missing helper switches to browser mode, with the first browser found in order.
+        // A missing helper switches to browser mode, with the first browser found in order.
         [Fact]
         public void MissingHelperOpensThePageInABrowser() {
             string root = Support.Folder("Z Note.html", "chrome.exe", "msedge.exe");
@@ -38,7 +38,7 @@ namespace ZNote.Tests {
             Assert.Equal(new Uri(Path.Combine(root, "Z Note.html")).AbsoluteUri, info.FileName);
         }
 
-        // L3: each broken layout is an error, never browser mode.
+        // Each broken layout is an error, never browser mode.
         [Fact]
         public void BrokenLayoutsAreErrors() {
             string root = Support.Folder();

@@ -10,7 +10,7 @@ namespace ZNote.Tests {
     public class ProgramTests {
         private static readonly string HostProgram = Path.Combine(Support.Portable, "app", "native", "ZNoteHost.exe");
 
-        // H1: options that are unknown, incomplete or in conflict end with a message and exit 1.
+        // Options that are unknown, incomplete or in conflict end with a message and exit 1.
         [Fact]
         public void BadOptionsAreRefused() {
             string root = Support.Folder("Z Note.html", "taken.json"), page = "\"" + Path.Combine(root, "Z Note.html") + "\"";
@@ -29,7 +29,7 @@ namespace ZNote.Tests {
             }
         }
 
-        // H1 and H6 through the program: --test-info describes the server it started.
+        // Through the program, --test-info describes the server it started.
         [Fact]
         public void TestInfoNamesTheServer() {
             string root = Support.Folder("Z Note.html"), info = Path.Combine(root, "info.json");
@@ -47,7 +47,7 @@ namespace ZNote.Tests {
             }
         }
 
-        // H2, H3 and H4: a normal start waits for the cache lock, runs from its cached copy,
+        // A normal start waits for the cache lock, runs from its cached copy,
         // completes a pending update, then opens the app window and serves.
         [Fact]
         public void NormalStartRunsFromTheCache() {
